@@ -4,7 +4,7 @@ using DalmeRex.Services;
 
 namespace DalmeRex
 {
-    public partial class ActivationWindow : Window
+    internal partial class ActivationWindow : Window
     {
         private readonly LicensingService _licensingService;
 

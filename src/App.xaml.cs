@@ -5,7 +5,7 @@ using DalmeRex.Services;
 
 namespace DalmeRex
 {
-    public partial class App : Application
+    internal partial class App : Application
     {
         public static bool IsShuttingDown { get; private set; } = false;
 
