@@ -1,0 +1,68 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+using Bunit;
+using DalmeRex.Data.Context;
+using DalmeRex.Services;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace AcademyManager.Tests
+{
+    internal static class TestFolders
+    {
+        /// <summary>
+        /// Runs before any test code: the database, settings and licence files go to a temporary
+        /// folder. On Windows these variables do not move the special folders, so the run stops.
+        /// </summary>
+        [ModuleInitializer]
+        internal static void PointSpecialFoldersAtTemp()
+        {
+            if (OperatingSystem.IsWindows())
+            {
+                Console.Error.WriteLine("The tests run on Linux only: on Windows they would touch the real data.");
+                Environment.Exit(1);
+            }
+            var home = Path.Combine(Path.GetTempPath(), "academy-tests-" + Guid.NewGuid().ToString("N"));
+            // A special folder that does not exist reads as an empty path, so both are created.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(home, "data")).FullName);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(home, "config")).FullName);
+        }
+    }
+
+    /// <summary>
+    /// Each test starts on a fresh database and with no settings file.
+    /// </summary>
+    public abstract class DatabaseTest
+    {
+        protected static string DataFolder => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+
+        protected DatabaseTest()
+        {
+            using var db = new AppDbContext();
+            db.Database.EnsureDeleted();
+            db.Database.EnsureCreated();
+            File.Delete(Path.Combine(DataFolder, "dalmerex_settings.json"));
+        }
+
+        protected static T Seed<T>(T entity) where T : class
+        {
+            using var db = new AppDbContext();
+            db.Add(entity);
+            db.SaveChanges();
+            return entity;
+        }
+
+        /// <summary>
+        /// A bUnit context with the program's own registrations; page scripts are recorded, not run.
+        /// </summary>
+        protected static BunitContext NewContext()
+        {
+            var ctx = new BunitContext();
+            ctx.Services.AddAcademyServices();
+            ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+            return ctx;
+        }
+    }
+}
