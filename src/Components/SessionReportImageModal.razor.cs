@@ -499,6 +499,14 @@ namespace DalmeRex.Components
         {
             if (IsVisible)
             {
+                // Turning visible after being hidden starts a new report: the student and
+                // subscription of the last one are dropped, so they are looked up again.
+                if (!wasVisible)
+                {
+                    student = null;
+                    latestSub = null;
+                }
+
                 // Load branding settings
                 var settings = await SettingsService.GetSettingsAsync();
                 if (settings != null)
@@ -537,7 +545,7 @@ namespace DalmeRex.Components
                 {
                     targetStudentId = Session.StudentId;
                     // A Student already loaded on the session is used as-is, which avoids a
-                    // database lookup. It is taken only while no student is held yet.
+                    // database lookup. It is taken only while this report holds no student yet.
                     if (student == null && Session.Student != null)
                     {
                         student = Session.Student;
@@ -559,8 +567,8 @@ namespace DalmeRex.Components
                     }
                 }
 
-                // Without a positive id nothing is queried, so student and latestSub keep whatever
-                // they already held. If nothing was held, the report shows the "not specified"
+                // Without a positive id nothing is queried, so student and latestSub keep what this
+                // report already held. If nothing was held, the report shows the "not specified"
                 // labels and the no-subscription box.
                 if (targetStudentId > 0)
                 {
@@ -598,7 +606,8 @@ namespace DalmeRex.Components
                     shouldGenerateQr = true;
                 }
             }
-            // Records the visibility seen in this parameter pass.
+            // Records the visibility seen in this parameter pass, so the next pass can tell a
+            // newly opened report.
             wasVisible = IsVisible;
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
 using Bunit;
 using DalmeRex.Data.Context;
 using DalmeRex.Services;
@@ -52,6 +53,15 @@ namespace AcademyManager.Tests
             db.Add(entity);
             db.SaveChanges();
             return entity;
+        }
+
+        /// <summary>
+        /// Waits up to ten seconds for work that runs in the background.
+        /// </summary>
+        protected static async Task<bool> Eventually(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++) await Task.Delay(100);
+            return condition();
         }
 
         /// <summary>
