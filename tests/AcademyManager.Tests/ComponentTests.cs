@@ -30,7 +30,7 @@ namespace AcademyManager.Tests
             Seed(new ClassSession { TeacherId = _teacher.Id, StudentId = student.Id, SessionDate = DateTime.Today.AddHours(hour), Status = SessionStatus.Attended, StarRating = rating, Topic = topic });
 
         [Fact]
-        public void SingleLessonReportNamesTheStudentOfEachLessonOpened()
+        public async Task SingleLessonReportNamesTheStudentOfEachLessonOpened()
         {
             Lesson(_adam, 9, 5, "Al-Fatiha");
             Lesson(_zaid, 11, 4, "Al-Baqara");
@@ -42,8 +42,9 @@ namespace AcademyManager.Tests
             // Newest first: Zaid's lesson, then Adam's.
             cut.WaitForAssertion(() => cut.FindAll("button.action-btn-small")[0].Click(), Wait);
             cut.WaitForAssertion(() => Assert.Contains("Zaid Student", Report()), Wait);
-            cut.FindAll("button").Single(b => b.TextContent == "إغلاق").Click();
-            cut.FindAll("button.action-btn-small")[1].Click();
+            // Inside InvokeAsync no render can come between finding a button and clicking it.
+            await cut.InvokeAsync(() => cut.FindAll("button").Single(b => b.TextContent == "إغلاق").Click());
+            await cut.InvokeAsync(() => cut.FindAll("button.action-btn-small")[1].Click());
 
             cut.WaitForAssertion(() => Assert.Contains("Adam Student", Report()), Wait);
             Assert.DoesNotContain("Zaid Student", Report());
