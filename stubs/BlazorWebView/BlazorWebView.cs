@@ -17,11 +17,11 @@ namespace Microsoft.AspNetCore.Components.WebView.Wpf
         public RootComponentsCollection RootComponents { get; } = new();
     }
 
-    public class RootComponentsCollection : ObservableCollection<RootComponent>
+    internal class RootComponentsCollection : ObservableCollection<RootComponent>
     {
     }
 
-    public class RootComponent
+    internal class RootComponent
     {
         public string? Selector { get; set; }
         public Type? ComponentType { get; set; }
@@ -30,7 +30,7 @@ namespace Microsoft.AspNetCore.Components.WebView.Wpf
 
 namespace Microsoft.Extensions.DependencyInjection
 {
-    public static class BlazorWebViewServiceCollectionExtensions
+    internal static class BlazorWebViewServiceCollectionExtensions
     {
         public static IServiceCollection AddWpfBlazorWebView(this IServiceCollection services) => services;
     }

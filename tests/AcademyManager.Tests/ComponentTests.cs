@@ -15,7 +15,6 @@ namespace AcademyManager.Tests
 {
     public class ReportImageTests : DatabaseTest
     {
-        private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
         private readonly Teacher _teacher;
         private readonly Student _adam, _zaid;
 
@@ -36,7 +35,7 @@ namespace AcademyManager.Tests
             Lesson(_zaid, 11, 4, "Al-Baqara");
             using var ctx = NewContext();
             var cut = ctx.Render<Reports>();
-            cut.WaitForAssertion(() => cut.FindAll("div").First(d => d.GetAttribute("style")?.StartsWith("cursor:pointer") == true && d.TextContent.Contains("تقارير وتقييمات")).Click(), Wait);
+            OpenReportsTab(cut, "تقارير وتقييمات");
             string Report() => cut.Find("#report-capture-container").TextContent;
 
             // Newest first: Zaid's lesson, then Adam's.

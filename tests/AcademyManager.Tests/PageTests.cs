@@ -12,8 +12,6 @@ namespace AcademyManager.Tests
 {
     public class PageTests : DatabaseTest
     {
-        private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
-
         private static ClassSession Lesson(Teacher teacher, Student student, DateTime date, SessionStatus status = SessionStatus.Attended, double hours = 1, decimal rate = 50, string? currency = null) =>
             Seed(new ClassSession { TeacherId = teacher.Id, StudentId = student.Id, SessionDate = date, Status = status, DurationHours = hours, HourlyRate = rate, Currency = currency });
 
@@ -35,8 +33,7 @@ namespace AcademyManager.Tests
             using var ctx = NewContext();
             var cut = ctx.Render<Reports>();
             cut.WaitForAssertion(() => Assert.Contains("Adam Student", cut.Markup), Wait);
-            // The page renders once more after loading; the click is retried until it lands on the last render.
-            cut.WaitForAssertion(() => cut.FindAll("div").First(d => d.GetAttribute("style")?.StartsWith("cursor:pointer") == true && d.TextContent.Contains("الإدارة المالية")).Click(), Wait);
+            OpenReportsTab(cut, "الإدارة المالية");
 
             cut.WaitForAssertion(() =>
             {

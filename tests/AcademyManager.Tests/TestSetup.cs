@@ -1,9 +1,11 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Bunit;
 using DalmeRex.Data.Context;
+using DalmeRex.Pages;
 using DalmeRex.Services;
 using Xunit;
 
@@ -37,6 +39,8 @@ namespace AcademyManager.Tests
     /// </summary>
     public abstract class DatabaseTest
     {
+        protected static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+
         protected static string DataFolder => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 
         protected DatabaseTest()
@@ -62,6 +66,15 @@ namespace AcademyManager.Tests
         {
             for (int i = 0; i < 100 && !condition(); i++) await Task.Delay(100);
             return condition();
+        }
+
+        /// <summary>
+        /// Opens a tab of the Reports page. The page renders once more after loading, so the click
+        /// is retried until it lands on the last render.
+        /// </summary>
+        protected static void OpenReportsTab(IRenderedComponent<Reports> cut, string title)
+        {
+            cut.WaitForAssertion(() => cut.FindAll("div").First(d => d.GetAttribute("style")?.StartsWith("cursor:pointer") == true && d.TextContent.Contains(title)).Click(), Wait);
         }
 
         /// <summary>
