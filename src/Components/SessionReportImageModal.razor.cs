@@ -538,10 +538,10 @@ namespace DalmeRex.Components
                 // Load student details and current subscription
                 int targetStudentId = StudentId;
                 // The student id is resolved in order: the StudentId parameter, then the single
-                // session, then the first period session that has a student id or a loaded
-                // Student. A value of zero or less means "not given" and moves on to the next
-                // source.
-                if (targetStudentId <= 0 && Session != null)
+                // session (single-lesson reports only), then the first period session that has a
+                // student id or a loaded Student. A value of zero or less means "not given" and
+                // moves on to the next source.
+                if (targetStudentId <= 0 && !IsPeriodReport && Session != null)
                 {
                     targetStudentId = Session.StudentId;
                     // A Student already loaded on the session is used as-is, which avoids a
@@ -579,10 +579,10 @@ namespace DalmeRex.Components
                     if (student == null)
                         student = await db.Students.FindAsync(targetStudentId);
 
-                    // The subscription tied to the shown session takes priority, so a
-                    // single-lesson report shows the package that lesson belonged to rather than
-                    // the newest one.
-                    if (Session != null && Session.SubscriptionId.HasValue && Session.SubscriptionId.Value > 0)
+                    // In a single-lesson report the subscription tied to the shown session takes
+                    // priority, so it shows the package that lesson belonged to rather than the
+                    // newest one. A period report always shows the student's latest package.
+                    if (!IsPeriodReport && Session != null && Session.SubscriptionId.HasValue && Session.SubscriptionId.Value > 0)
                     {
                         latestSub = await db.Subscriptions.FindAsync(Session.SubscriptionId.Value);
                     }
@@ -614,13 +614,13 @@ namespace DalmeRex.Components
         private int GetEffectiveSessionDurationMinutes()
         {
             // Duration is resolved in order: the subscription's minutes, then the single session's
-            // hours, then the first period session with positive hours, then 60 minutes. Zero or
-            // negative values are skipped at every step.
+            // hours (single-lesson reports only), then the first period session with positive
+            // hours, then 60 minutes. Zero or negative values are skipped at every step.
             if (latestSub != null && latestSub.SessionDurationMinutes > 0)
             {
                 return latestSub.SessionDurationMinutes;
             }
-            if (Session != null && Session.DurationHours > 0)
+            if (!IsPeriodReport && Session != null && Session.DurationHours > 0)
             {
                 // Hours are converted to whole minutes by rounding. For example, 0.75 h gives 45,
                 // and 1.5 h gives 90.

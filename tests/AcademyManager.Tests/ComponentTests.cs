@@ -50,6 +50,31 @@ namespace AcademyManager.Tests
         }
 
         [Fact]
+        public async Task PeriodReportAfterASingleReportShowsTheTickedStudentAndPackage()
+        {
+            Seed(new Subscription { StudentId = _adam.Id, TotalSessions = 8, SessionDurationMinutes = 30 });
+            var zaidSub = Seed(new Subscription { StudentId = _zaid.Id, TotalSessions = 12, SessionDurationMinutes = 45 });
+            Lesson(_adam, 9, 5, "Al-Fatiha");
+            Seed(new ClassSession { TeacherId = _teacher.Id, StudentId = _zaid.Id, SubscriptionId = zaidSub.Id, SessionDate = DateTime.Today.AddHours(11), Status = SessionStatus.Attended });
+            using var ctx = NewContext();
+            var cut = ctx.Render<Reports>();
+            OpenReportsTab(cut, "تقارير وتقييمات");
+            string Report() => cut.Find("#report-capture-container").TextContent;
+
+            // Newest first: Zaid's single report, closed; then Adam's lesson ticked for a period report.
+            cut.WaitForAssertion(() => cut.FindAll("button.action-btn-small")[0].Click(), Wait);
+            cut.WaitForAssertion(() => Assert.Contains("12 حلقة", Report()), Wait);
+            await cut.InvokeAsync(() => cut.FindAll("button").Single(b => b.TextContent == "إغلاق").Click());
+            await cut.InvokeAsync(() => cut.FindAll("tbody input[type=checkbox]")[1].Change(true));
+            await cut.InvokeAsync(() => cut.FindAll("button").Single(b => b.TextContent.Contains("تقرير الحصص المحددة")).Click());
+
+            cut.WaitForAssertion(() => Assert.Contains("Adam Student", Report()), Wait);
+            Assert.Contains("باقة اشتراك: 8 حلقة", Report());
+            Assert.Contains("مدة الحصة: 30 دقيقة", Report());
+            Assert.DoesNotContain("Zaid Student", Report());
+        }
+
+        [Fact]
         public async Task PeriodReportListsTheChosenSessionsWithTheirAverage()
         {
             Lesson(_adam, 9, 5, "Al-Fatiha");
