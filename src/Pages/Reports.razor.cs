@@ -218,6 +218,14 @@ namespace DalmeRex.Pages
 
         private async Task RefreshReports()
         {
+            // Every reload applies the current filters anew, so each table starts again at page 1;
+            // an old page number could run past the new page count.
+            StudentPage = 1;
+            TeacherPage = 1;
+            SubPage = 1;
+            ExpensePage = 1;
+            LessonPage = 1;
+            EvalPage = 1;
             IsLoading = true;
             StateHasChanged();
             // The loading state is rendered first, then this short wait runs before the data

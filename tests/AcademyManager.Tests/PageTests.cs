@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using Bunit;
 using DalmeRex;
 using DalmeRex.Data.Models;
@@ -42,6 +43,28 @@ namespace AcademyManager.Tests
                 Assert.Contains($"{320m:N2} ج.م", netProfit);
                 Assert.Contains($"{90m:N2} $", netProfit);
             }, Wait);
+        }
+
+        [Fact]
+        public async Task ApplyingANarrowerSearchShowsTheMatchesFromPageOne()
+        {
+            var teacher = Seed(new Teacher { FullName = "Omar Teacher", PhoneNumber = "1" });
+            var adam = Seed(new Student { FullName = "Adam Student", PhoneNumber = "2" });
+            var zaid = Seed(new Student { FullName = "Zaid Student", PhoneNumber = "3" });
+            for (int i = 0; i < 12; i++) Lesson(teacher, adam, DateTime.Today.AddHours(i));
+            Lesson(teacher, zaid, DateTime.Today.AddHours(20));
+
+            using var ctx = NewContext();
+            var cut = ctx.Render<Reports>();
+            OpenReportsTab(cut, "سجل الحلقات");
+            cut.WaitForAssertion(() => cut.FindAll(".pag-btn.num-btn").Single(b => b.TextContent.Trim() == "2").Click(), Wait);
+            cut.WaitForAssertion(() => Assert.Equal(3, cut.FindAll(".premium-table tbody tr").Count), Wait);
+
+            await cut.InvokeAsync(() => cut.Find("input[type=text]").Change("Zaid"));
+            await cut.InvokeAsync(() => cut.FindAll("button").Single(b => b.TextContent.Contains("تطبيق")).Click());
+
+            cut.WaitForAssertion(() => Assert.Contains("Zaid Student", cut.Find(".premium-table tbody").TextContent), Wait);
+            Assert.Single(cut.FindAll(".premium-table tbody tr"));
         }
 
         [Fact]
