@@ -857,8 +857,8 @@ namespace DalmeRex.Pages
         }
 
         /// <summary>
-        /// Any status not listed falls through to the default arm and shows the same label as
-        /// Scheduled.
+        /// The two absence outcomes carry the same labels as on the Reports page. Any status not
+        /// listed falls through to the default arm and shows the same label as Scheduled.
         /// </summary>
         private string TranslateStatus(SessionStatus status) => status switch
         {
@@ -866,6 +866,8 @@ namespace DalmeRex.Pages
             SessionStatus.Absent => "غائب",
             SessionStatus.Scheduled => "مجدولة",
             SessionStatus.Cancelled => "ملغاة",
+            SessionStatus.AbsentRefund => "غياب (مسترجع)",
+            SessionStatus.AbsentDeduct => "غياب (مخصوم)",
             _ => "مجدولة"
         };
 

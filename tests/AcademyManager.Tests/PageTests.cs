@@ -75,12 +75,14 @@ namespace AcademyManager.Tests
             var adam = Seed(new Student { FullName = "Adam Student", PhoneNumber = "3" });
             var zaid = Seed(new Student { FullName = "Zaid Student", PhoneNumber = "4" });
             Lesson(omar, adam, DateTime.Today.AddHours(9), SessionStatus.Scheduled);
-            Lesson(ali, zaid, DateTime.Today.AddHours(11), SessionStatus.Scheduled);
+            Lesson(ali, zaid, DateTime.Today.AddHours(11), SessionStatus.AbsentDeduct);
 
             using var ctx = NewContext();
             var cut = ctx.Render<Calendar>();
             string[] TodayNames() => cut.FindAll(".calendar-day.today .session-mini-name").Select(n => n.TextContent).ToArray();
             cut.WaitForAssertion(() => Assert.Equal(new[] { "Adam", "Zaid" }, TodayNames()), Wait);
+            // The selected day's list labels each lesson by its status.
+            Assert.Equal(new[] { "مجدولة", "غياب (مخصوم)" }, cut.FindAll(".session-item-card .session-status-tag").Select(t => t.TextContent));
 
             cut.FindAll(".ss-trigger")[0].Click();
             cut.FindAll(".ss-item").Single(i => i.TextContent == "Omar Teacher").Click();
