@@ -120,8 +120,8 @@ namespace DalmeRex.Pages
         }
 
         /// <summary>
-        /// The search text is cleared as well as the tab filters, and all pages go back to 1 before
-        /// reloading.
+        /// The search text is cleared as well as the tab filters, and the reload puts all pages back
+        /// to 1.
         /// </summary>
         private async Task ResetAdvancedFilters()
         {
@@ -148,13 +148,6 @@ namespace DalmeRex.Pages
             FilterEvalStudentId = 0;
             FilterEvalTeacherId = 0;
 
-            StudentPage = 1;
-            TeacherPage = 1;
-            SubPage = 1;
-            ExpensePage = 1;
-            LessonPage = 1;
-            EvalPage = 1;
-
             SelectedEvalSessionIds.Clear();
             await RefreshReports();
         }
@@ -171,12 +164,6 @@ namespace DalmeRex.Pages
         private async Task SetTab(string id)
         {
             ActiveTab = id;
-            StudentPage = 1;
-            TeacherPage = 1;
-            SubPage = 1;
-            ExpensePage = 1;
-            LessonPage = 1;
-            EvalPage = 1;
             SelectedEvalSessionIds.Clear();
             await RefreshReports();
         }

@@ -25,8 +25,8 @@ namespace AcademyManager.Tests
             _zaid = Seed(new Student { FullName = "Zaid Student", PhoneNumber = "3" });
         }
 
-        private ClassSession Lesson(Student student, int hour, int? rating, string topic) =>
-            Seed(new ClassSession { TeacherId = _teacher.Id, StudentId = student.Id, SessionDate = DateTime.Today.AddHours(hour), Status = SessionStatus.Attended, StarRating = rating, Topic = topic });
+        private ClassSession Lesson(Student student, int hour, int? rating, string topic, int? subscriptionId = null) =>
+            Seed(new ClassSession { TeacherId = _teacher.Id, StudentId = student.Id, SessionDate = DateTime.Today.AddHours(hour), Status = SessionStatus.Attended, StarRating = rating, Topic = topic, SubscriptionId = subscriptionId });
 
         [Fact]
         public async Task SingleLessonReportNamesTheStudentOfEachLessonOpened()
@@ -55,7 +55,7 @@ namespace AcademyManager.Tests
             Seed(new Subscription { StudentId = _adam.Id, TotalSessions = 8, SessionDurationMinutes = 30 });
             var zaidSub = Seed(new Subscription { StudentId = _zaid.Id, TotalSessions = 12, SessionDurationMinutes = 45 });
             Lesson(_adam, 9, 5, "Al-Fatiha");
-            Seed(new ClassSession { TeacherId = _teacher.Id, StudentId = _zaid.Id, SubscriptionId = zaidSub.Id, SessionDate = DateTime.Today.AddHours(11), Status = SessionStatus.Attended });
+            Lesson(_zaid, 11, 4, "Al-Baqara", zaidSub.Id);
             using var ctx = NewContext();
             var cut = ctx.Render<Reports>();
             OpenReportsTab(cut, "تقارير وتقييمات");
