@@ -29,10 +29,12 @@ namespace AcademyManager.Tests
             Seed(new ClassSession { TeacherId = _teacher.Id, StudentId = student.Id, SessionDate = DateTime.Today.AddHours(hour), Status = SessionStatus.Attended, StarRating = rating, Topic = topic, SubscriptionId = subscriptionId });
 
         [Fact]
-        public async Task SingleLessonReportNamesTheStudentOfEachLessonOpened()
+        public async Task SingleLessonReportNamesTheStudentAndPackageOfEachLessonOpened()
         {
+            Seed(new Subscription { StudentId = _adam.Id, TotalSessions = 8, SessionDurationMinutes = 30 });
+            var zaidSub = Seed(new Subscription { StudentId = _zaid.Id, TotalSessions = 12, SessionDurationMinutes = 45 });
             Lesson(_adam, 9, 5, "Al-Fatiha");
-            Lesson(_zaid, 11, 4, "Al-Baqara");
+            Lesson(_zaid, 11, 4, "Al-Baqara", zaidSub.Id);
             using var ctx = NewContext();
             var cut = ctx.Render<Reports>();
             OpenReportsTab(cut, "تقارير وتقييمات");
@@ -45,7 +47,9 @@ namespace AcademyManager.Tests
             await cut.InvokeAsync(() => cut.FindAll("button").Single(b => b.TextContent == "إغلاق").Click());
             await cut.InvokeAsync(() => cut.FindAll("button.action-btn-small")[1].Click());
 
+            // Adam's lesson has no linked package: his own latest one is shown, not Zaid's.
             cut.WaitForAssertion(() => Assert.Contains("Adam Student", Report()), Wait);
+            Assert.Contains("باقة اشتراك: 8 حلقة", Report());
             Assert.DoesNotContain("Zaid Student", Report());
         }
 
