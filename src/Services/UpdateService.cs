@@ -45,7 +45,8 @@ namespace DalmeRex.Services
                     OnUpdateStatusChanged?.Invoke();
                 }
             }
-            catch (Exception)
+            // An automatic check fails quietly; a manual one passes the failure on to its caller.
+            catch (Exception) when (!manual)
             {
             }
         }
@@ -91,11 +92,18 @@ namespace DalmeRex.Services
         {
             try
             {
-                string tempFile = Path.Combine(Path.GetTempPath(), "SyraraSetup_Update.exe");
+                // The installer is taken only over HTTPS from the update server's own host, and is
+                // saved in a new folder of its own, so no other program can name or swap it first.
+                var source = new Uri(url);
+                if (source.Scheme != Uri.UriSchemeHttps || source.Host != new Uri(UpdateCheckUrl).Host)
+                    throw new InvalidOperationException("The update is not served by the update server.");
+                string tempFile = Path.Combine(Directory.CreateTempSubdirectory().FullName, "SyraraSetup_Update.exe");
 
                 using (var client = new HttpClient())
                 using (var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead))
                 {
+                    // An error page is not saved and run as the installer.
+                    response.EnsureSuccessStatusCode();
                     long totalBytes = response.Content.Headers.ContentLength ?? -1L;
 
                     using (var contentStream = await response.Content.ReadAsStreamAsync())
