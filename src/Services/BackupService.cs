@@ -41,6 +41,7 @@ namespace DalmeRex.Services
         /// </summary>
         public async Task<bool> CreateBackupAsync()
         {
+            string? tempFolder = null;
             try
             {
                 SaveFileDialog saveDialog = new SaveFileDialog
@@ -55,7 +56,7 @@ namespace DalmeRex.Services
                 if (saveDialog.ShowDialog() == true)
                 {
                     // إنشاء نسخة مؤقتة للزيب
-                    string tempFolder = Path.Combine(Path.GetTempPath(), "syrara_temp_backup_" + Guid.NewGuid().ToString());
+                    tempFolder = Path.Combine(Path.GetTempPath(), "syrara_temp_backup_" + Guid.NewGuid().ToString());
                     Directory.CreateDirectory(tempFolder);
 
                     // تفريغ وإغلاق الاتصالات بقاعدة البيانات لضمان سلامة النسخ الملفات
@@ -94,13 +95,14 @@ namespace DalmeRex.Services
                     Directory.Delete(tempFolder, true);
 
                     // On this path the temp folder has already been deleted. If a copy or the zip
-                    // throws, the temp folder is left behind in the temp directory.
+                    // throws, the catch below deletes it.
                     MessageBox.Show("تم إنشاء النسخة الاحتياطية بنجاح!", "نجاح", MessageBoxButton.OK, MessageBoxImage.Information);
                     return true;
                 }
             }
             catch (Exception ex)
             {
+                try { if (tempFolder != null) Directory.Delete(tempFolder, true); } catch { }
                 MessageBox.Show("خطأ أثناء النسخ الاحتياطي: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             return false;
@@ -112,6 +114,7 @@ namespace DalmeRex.Services
         /// </summary>
         public async Task<bool> RestoreBackupAsync()
         {
+            string? tempFolder = null;
             try
             {
                 OpenFileDialog openDialog = new OpenFileDialog
@@ -127,7 +130,7 @@ namespace DalmeRex.Services
                     // all data as it was.
                     if (result != MessageBoxResult.Yes) return false;
 
-                    string tempFolder = Path.Combine(Path.GetTempPath(), "syrara_temp_restore_" + Guid.NewGuid().ToString());
+                    tempFolder = Path.Combine(Path.GetTempPath(), "syrara_temp_restore_" + Guid.NewGuid().ToString());
                     Directory.CreateDirectory(tempFolder);
 
                     // فك الضغط
@@ -178,6 +181,7 @@ namespace DalmeRex.Services
             }
             catch (Exception ex)
             {
+                try { if (tempFolder != null) Directory.Delete(tempFolder, true); } catch { }
                 MessageBox.Show("خطأ أثناء الاستعادة: " + ex.Message + "\n\nنصيحة: إذا استمر الخطأ، يرجى إغلاق التطبيق تماماً ومحاولة الاستعادة مرة أخرى.", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             return false;
@@ -189,6 +193,7 @@ namespace DalmeRex.Services
         /// </summary>
         public async Task<bool> RestoreBackupFromFileAsync(string filePath)
         {
+            string? tempFolder = null;
             try
             {
                 if (!File.Exists(filePath))
@@ -200,7 +205,7 @@ namespace DalmeRex.Services
                 var result = MessageBox.Show("تحذير: استعادة النسخة الاحتياطية ستقوم بتبديل كافة البيانات الحالية. هل أنت متأكد؟", "تأكيد الاستعادة", MessageBoxButton.YesNo, MessageBoxImage.Warning);
                 if (result != MessageBoxResult.Yes) return false;
 
-                string tempFolder = Path.Combine(Path.GetTempPath(), "syrara_temp_restore_" + Guid.NewGuid().ToString());
+                tempFolder = Path.Combine(Path.GetTempPath(), "syrara_temp_restore_" + Guid.NewGuid().ToString());
                 Directory.CreateDirectory(tempFolder);
 
                 ZipFile.ExtractToDirectory(filePath, tempFolder);
@@ -237,6 +242,7 @@ namespace DalmeRex.Services
             }
             catch (Exception ex)
             {
+                try { if (tempFolder != null) Directory.Delete(tempFolder, true); } catch { }
                 MessageBox.Show("خطأ أثناء الاستعادة: " + ex.Message + "\n\nنصيحة: إذا استمر الخطأ، يرجى إغلاق التطبيق تماماً ومحاولة الاستعادة مرة أخرى.", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             return false;
@@ -301,9 +307,8 @@ namespace DalmeRex.Services
         }
 
         /// <summary>
-        /// No confirmation is asked here, so callers must confirm first. Each delete may fail
-        /// silently, which leaves some files behind. The app still reports success and shuts down,
-        /// and the next start begins from whatever files remain.
+        /// No confirmation is asked here, so callers must confirm first. A delete that fails throws,
+        /// so the caller reports the error and the app neither reports success nor shuts down.
         /// </summary>
         public async Task PerformFullResetInternal()
         {
@@ -315,13 +320,13 @@ namespace DalmeRex.Services
                 var files = Directory.GetFiles(_dbFolder, "quran_academy.db*");
                 foreach (var file in files)
                 {
-                    try { File.Delete(file); } catch { }
+                    File.Delete(file);
                 }
             }
 
             if (File.Exists(_settingsPath))
             {
-                try { File.Delete(_settingsPath); } catch { }
+                File.Delete(_settingsPath);
             }
 
             MessageBox.Show("تم مسح كافة البيانات بنجاح! سيتم إغلاق التطبيق الآن. عند الفتح القادم، سيبدأ النظام كنسخة جديدة تماماً.", "تم التصفير بنجاح", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -334,6 +339,7 @@ namespace DalmeRex.Services
         /// </summary>
         public async Task<bool> CreateAutomaticBackupSilentAsync(string destinationFolder)
         {
+            string? tempFolder = null;
             try
             {
                 if (string.IsNullOrWhiteSpace(destinationFolder)) return false;
@@ -348,7 +354,7 @@ namespace DalmeRex.Services
                 string backupFileName = $"Syrara_Backup_Auto_{DateTime.Now:yyyy_MM_dd_HHmm}.mbak";
                 string destFile = Path.Combine(destinationFolder, backupFileName);
 
-                string tempFolder = Path.Combine(Path.GetTempPath(), "syrara_temp_autobackup_" + Guid.NewGuid().ToString());
+                tempFolder = Path.Combine(Path.GetTempPath(), "syrara_temp_autobackup_" + Guid.NewGuid().ToString());
                 Directory.CreateDirectory(tempFolder);
 
                 Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
@@ -380,6 +386,7 @@ namespace DalmeRex.Services
             }
             catch (Exception)
             {
+                try { if (tempFolder != null) Directory.Delete(tempFolder, true); } catch { }
                 return false;
             }
         }
