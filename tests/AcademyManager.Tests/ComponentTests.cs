@@ -28,54 +28,54 @@ namespace AcademyManager.Tests
         private ClassSession Lesson(Student student, int hour, int? rating, string topic, int? subscriptionId = null) =>
             Seed(new ClassSession { TeacherId = _teacher.Id, StudentId = student.Id, SessionDate = DateTime.Today.AddHours(hour), Status = SessionStatus.Attended, StarRating = rating, Topic = topic, SubscriptionId = subscriptionId });
 
-        [Fact]
-        public async Task SingleLessonReportNamesTheStudentAndPackageOfEachLessonOpened()
+        private static string Report(IRenderedComponent<Reports> cut) => cut.Find("#report-capture-container").TextContent;
+
+        /// <summary>
+        /// Adam has an 8-lesson package that his lesson is not linked to; Zaid's lesson is linked
+        /// to his 12-lesson package. Opens Zaid's single-lesson report (the newest row) and closes it.
+        /// </summary>
+        private async Task<IRenderedComponent<Reports>> AfterZaidsSingleReport(BunitContext ctx)
         {
             Seed(new Subscription { StudentId = _adam.Id, TotalSessions = 8, SessionDurationMinutes = 30 });
             var zaidSub = Seed(new Subscription { StudentId = _zaid.Id, TotalSessions = 12, SessionDurationMinutes = 45 });
             Lesson(_adam, 9, 5, "Al-Fatiha");
             Lesson(_zaid, 11, 4, "Al-Baqara", zaidSub.Id);
-            using var ctx = NewContext();
             var cut = ctx.Render<Reports>();
             OpenReportsTab(cut, "تقارير وتقييمات");
-            string Report() => cut.Find("#report-capture-container").TextContent;
 
-            // Newest first: Zaid's lesson, then Adam's.
             cut.WaitForAssertion(() => cut.FindAll("button.action-btn-small")[0].Click(), Wait);
-            cut.WaitForAssertion(() => Assert.Contains("Zaid Student", Report()), Wait);
+            cut.WaitForAssertion(() => Assert.Contains("Zaid Student", Report(cut)), Wait);
+            Assert.Contains("12 حلقة", Report(cut));
             // Inside InvokeAsync no render can come between finding a button and clicking it.
             await cut.InvokeAsync(() => cut.FindAll("button").Single(b => b.TextContent == "إغلاق").Click());
+            return cut;
+        }
+
+        [Fact]
+        public async Task SingleLessonReportNamesTheStudentAndPackageOfEachLessonOpened()
+        {
+            using var ctx = NewContext();
+            var cut = await AfterZaidsSingleReport(ctx);
             await cut.InvokeAsync(() => cut.FindAll("button.action-btn-small")[1].Click());
 
             // Adam's lesson has no linked package: his own latest one is shown, not Zaid's.
-            cut.WaitForAssertion(() => Assert.Contains("Adam Student", Report()), Wait);
-            Assert.Contains("باقة اشتراك: 8 حلقة", Report());
-            Assert.DoesNotContain("Zaid Student", Report());
+            cut.WaitForAssertion(() => Assert.Contains("Adam Student", Report(cut)), Wait);
+            Assert.Contains("باقة اشتراك: 8 حلقة", Report(cut));
+            Assert.DoesNotContain("Zaid Student", Report(cut));
         }
 
         [Fact]
         public async Task PeriodReportAfterASingleReportShowsTheTickedStudentAndPackage()
         {
-            Seed(new Subscription { StudentId = _adam.Id, TotalSessions = 8, SessionDurationMinutes = 30 });
-            var zaidSub = Seed(new Subscription { StudentId = _zaid.Id, TotalSessions = 12, SessionDurationMinutes = 45 });
-            Lesson(_adam, 9, 5, "Al-Fatiha");
-            Lesson(_zaid, 11, 4, "Al-Baqara", zaidSub.Id);
             using var ctx = NewContext();
-            var cut = ctx.Render<Reports>();
-            OpenReportsTab(cut, "تقارير وتقييمات");
-            string Report() => cut.Find("#report-capture-container").TextContent;
-
-            // Newest first: Zaid's single report, closed; then Adam's lesson ticked for a period report.
-            cut.WaitForAssertion(() => cut.FindAll("button.action-btn-small")[0].Click(), Wait);
-            cut.WaitForAssertion(() => Assert.Contains("12 حلقة", Report()), Wait);
-            await cut.InvokeAsync(() => cut.FindAll("button").Single(b => b.TextContent == "إغلاق").Click());
+            var cut = await AfterZaidsSingleReport(ctx);
             await cut.InvokeAsync(() => cut.FindAll("tbody input[type=checkbox]")[1].Change(true));
             await cut.InvokeAsync(() => cut.FindAll("button").Single(b => b.TextContent.Contains("تقرير الحصص المحددة")).Click());
 
-            cut.WaitForAssertion(() => Assert.Contains("Adam Student", Report()), Wait);
-            Assert.Contains("باقة اشتراك: 8 حلقة", Report());
-            Assert.Contains("مدة الحصة: 30 دقيقة", Report());
-            Assert.DoesNotContain("Zaid Student", Report());
+            cut.WaitForAssertion(() => Assert.Contains("Adam Student", Report(cut)), Wait);
+            Assert.Contains("باقة اشتراك: 8 حلقة", Report(cut));
+            Assert.Contains("مدة الحصة: 30 دقيقة", Report(cut));
+            Assert.DoesNotContain("Zaid Student", Report(cut));
         }
 
         [Fact]
