@@ -70,7 +70,7 @@ namespace DalmeRex.Services
 
             context.PayrollTransactions.Add(transaction);
             // Save to get the Id.
-            await context.SaveChangesAsync(); // Save to get ID
+            await context.SaveChangesAsync();
 
             // 3. Mark Sessions as Paid and Link Transaction
             foreach (var sessionItem in sessions)
