@@ -5,12 +5,13 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using DalmeRex.Services;
 
 namespace DalmeRex.Components
 {
     public class SearchableSelect : ComponentBase
     {
-        [Inject] private DalmeRex.Services.SecurityService SecurityService { get; set; } = null!;
+        [Inject] private SecurityService SecurityService { get; set; } = null!;
 
         [Parameter] public List<(int ID, string Name)> Items { get; set; } = new List<(int ID, string Name)>();
         [Parameter] public int SelectedId { get; set; }
@@ -122,7 +123,7 @@ namespace DalmeRex.Components
                 // highlighting.
                 var filtered = string.IsNullOrWhiteSpace(_search)
                     ? Items
-                    : Items.Where(i => DalmeRex.Services.SearchHelper.FuzzyContains(i.Name, _search)).ToList();
+                    : Items.Where(i => SearchHelper.FuzzyContains(i.Name, _search)).ToList();
                 if (!filtered.Any())
                 {
                     builder.AddMarkupContent(39, "<div class=\"ss-empty\">لا توجد نتائج للبحث</div>");
@@ -219,7 +220,7 @@ namespace DalmeRex.Components
             // the same positions the user sees highlighted.
             var filtered = string.IsNullOrWhiteSpace(_search)
                 ? Items
-                : Items.Where(i => DalmeRex.Services.SearchHelper.FuzzyContains(i.Name, _search)).ToList();
+                : Items.Where(i => SearchHelper.FuzzyContains(i.Name, _search)).ToList();
 
             switch (e.Key)
             {

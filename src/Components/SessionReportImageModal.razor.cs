@@ -17,8 +17,8 @@ namespace DalmeRex.Components
     {
         [Inject] private IJSRuntime JSRuntime { get; set; } = null!;
         [Inject] private SubscriptionService SubService { get; set; } = null!;
-        [Inject] private DalmeRex.Services.SettingsService SettingsService { get; set; } = null!;
-        [Inject] private DalmeRex.Services.SecurityService SecurityService { get; set; } = null!;
+        [Inject] private SettingsService SettingsService { get; set; } = null!;
+        [Inject] private SecurityService SecurityService { get; set; } = null!;
 
         [Parameter]
         public bool IsVisible { get; set; }
@@ -33,10 +33,10 @@ namespace DalmeRex.Components
         public List<ClassSession> PeriodSessions { get; set; } = new List<ClassSession>();
 
         [Parameter]
-        public System.DateTime FromDate { get; set; }
+        public DateTime FromDate { get; set; }
 
         [Parameter]
-        public System.DateTime ToDate { get; set; }
+        public DateTime ToDate { get; set; }
 
         [Parameter]
         public int StudentId { get; set; }
@@ -137,7 +137,7 @@ namespace DalmeRex.Components
             __builder.AddMarkupContent(35, "التاريخ: ");
             // The issue date is the local date at render time, not the lesson date. The lesson or
             // period dates are shown separately.
-            __builder.AddContent(36, System.DateTime.Today.ToString("dd/MM/yyyy"));
+            __builder.AddContent(36, DateTime.Today.ToString("dd/MM/yyyy"));
             __builder.CloseElement();
             if (IsPeriodReport)
             {
@@ -675,7 +675,7 @@ namespace DalmeRex.Components
             // Example file name: a period report for a student named Ali on 2024-03-05 becomes
             // "تقرير_دوري_Ali_20240305". The name is used as stored, with no character filtering,
             // and the extension is left to the script.
-            string fileName = $"{reportType}_{safeName}_{System.DateTime.Now:yyyyMMdd}";
+            string fileName = $"{reportType}_{safeName}_{DateTime.Now:yyyyMMdd}";
             await JSRuntime.InvokeVoidAsync("downloadDivAsImage", "report-capture-container", fileName);
         }
     }

@@ -190,15 +190,15 @@ namespace DalmeRex.Pages
         /// <summary>
         /// Any status not listed, Scheduled included, shows the generic "unspecified" label.
         /// </summary>
-        private string TranslateStatus(DalmeRex.Data.Models.SessionStatus status)
+        private string TranslateStatus(SessionStatus status)
         {
             return status switch
             {
-                DalmeRex.Data.Models.SessionStatus.Attended => "تم الحضور",
-                DalmeRex.Data.Models.SessionStatus.Absent => "غائب",
-                DalmeRex.Data.Models.SessionStatus.AbsentRefund => "غياب (مسترجع)",
-                DalmeRex.Data.Models.SessionStatus.AbsentDeduct => "غياب (مخصوم)",
-                DalmeRex.Data.Models.SessionStatus.Cancelled => "ملغاة",
+                SessionStatus.Attended => "تم الحضور",
+                SessionStatus.Absent => "غائب",
+                SessionStatus.AbsentRefund => "غياب (مسترجع)",
+                SessionStatus.AbsentDeduct => "غياب (مخصوم)",
+                SessionStatus.Cancelled => "ملغاة",
                 _ => "غير محدد"
             };
         }
