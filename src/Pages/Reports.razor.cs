@@ -177,12 +177,7 @@ namespace DalmeRex.Pages
             if (type == "today") FromDate = DateTime.Now;
             else if (type == "week") FromDate = DateTime.Now.AddDays(-7);
             else if (type == "month") FromDate = DateTime.Now.AddMonths(-1);
-            StudentPage = 1;
-            TeacherPage = 1;
-            SubPage = 1;
-            ExpensePage = 1;
-            LessonPage = 1;
-            EvalPage = 1;
+            ResetPages();
             SelectedEvalSessionIds.Clear();
             if (type != "custom") RefreshReports().Wait(0);
         }
@@ -203,16 +198,21 @@ namespace DalmeRex.Pages
             };
         }
 
-        private async Task RefreshReports()
+        private void ResetPages()
         {
-            // Every reload applies the current filters anew, so each table starts again at page 1;
-            // an old page number could run past the new page count.
             StudentPage = 1;
             TeacherPage = 1;
             SubPage = 1;
             ExpensePage = 1;
             LessonPage = 1;
             EvalPage = 1;
+        }
+
+        private async Task RefreshReports()
+        {
+            // Every reload applies the current filters anew, so each table starts again at page 1;
+            // an old page number could run past the new page count.
+            ResetPages();
             IsLoading = true;
             StateHasChanged();
             // The loading state is rendered first, then this short wait runs before the data
